@@ -4,6 +4,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using BepInEx;
+using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -116,6 +117,10 @@ namespace Example
                 if (image == null || !image.enabled || !image.gameObject.activeInHierarchy) continue;
                 Console.WriteLine($"image {image.name} sprite={Name(image.sprite)} alpha={F(image.color.a)}");
             }
+            foreach (TMP_Text text in Resources.FindObjectsOfTypeAll<TMP_Text>())
+            {
+                if (text != null && text.enabled && text.gameObject.activeInHierarchy) Console.WriteLine($"text {text.transform.parent.name}/{text.name} \"{text.text}\"");
+            }
             foreach (Canvas canvas in Resources.FindObjectsOfTypeAll<Canvas>())
             {
                 if (canvas != null && canvas.enabled && canvas.gameObject.activeInHierarchy) Console.WriteLine("canvas " + canvas.name);
@@ -126,16 +131,15 @@ namespace Example
                 Vector3 p = io.transform.position;
                 Console.WriteLine($"capsule at=({F(p.x)},{F(p.y)},{F(p.z)}) active={io.gameObject.activeInHierarchy}");
             }
-            if (Inventory.instance != null)
-            {
-                for (int i = 0; i < Inventory.instance.itemHands.Length; i++)
-                {
-                    Inventory.ItemHand hand = Inventory.instance.itemHands[i];
-                    Console.WriteLine($"hand {i} item={hand.currentItem?.itemName ?? "none"}");
-                }
-            }
             ENT_Player player = ENT_Player.GetPlayer();
-            if (player != null) Console.WriteLine("health " + F(player.health));
+            if (player == null) return;
+            for (int i = 0; i < player.hands.Length; i++)
+            {
+                Inventory.ItemHand itemHand = player.hands[i].inventoryHand;
+                string item = itemHand != null && itemHand.currentItem != null ? itemHand.currentItem.itemName : "none";
+                Console.WriteLine($"hand {i} model={Name(player.hands[i].handModel)} item={item}");
+            }
+            Console.WriteLine("health " + F(player.health));
         }
 
         private static string Name(UnityEngine.Object obj)
