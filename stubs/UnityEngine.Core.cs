@@ -151,12 +151,7 @@ namespace UnityEngine
                 if (!(c is Behaviour b) || b.destroyed) continue;
                 if (nowActive)
                 {
-                    if (!b.awoken)
-                    {
-                        b.awoken = true;
-                        Engine.Send(b, "Awake");
-                    }
-                    if (b.enabled && !b.destroyed && activeInHierarchy) Engine.Send(b, "OnEnable");
+                    Activate(b);
                 }
                 else if (b.enabled)
                 {
@@ -177,13 +172,19 @@ namespace UnityEngine
             Component c = (Component)Activator.CreateInstance(type, true);
             c.owner = this;
             components.Add(c);
-            if (c is Behaviour b && activeInHierarchy)
+            if (c is Behaviour b && activeInHierarchy) Activate(b);
+            return c;
+        }
+
+        /// <summary>Runs Awake once, then OnEnable while the behaviour is enabled and the object active.</summary>
+        private void Activate(Behaviour b)
+        {
+            if (!b.awoken)
             {
                 b.awoken = true;
                 Engine.Send(b, "Awake");
-                if (b.enabled && !b.destroyed && activeInHierarchy) Engine.Send(b, "OnEnable");
             }
-            return c;
+            if (b.enabled && !b.destroyed && activeInHierarchy) Engine.Send(b, "OnEnable");
         }
 
         internal void RemoveComponent(Component c)
