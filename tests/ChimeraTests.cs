@@ -36,9 +36,7 @@ namespace PluginTests
             Input.SetKey(KeyCode.Mouse2, false);
             Engine.Frame();
 
-            CommandConsole.Execute("funsummon item_capsule");
-            Engine.Frame();
-            TestHost.Press(KeyCode.Mouse2);
+            TestHost.PickUp(KeyCode.Mouse2, 2);
             Assert.NotNull(third.GetHandItem());
             Assert.False(Overlay("Left").enabled || Overlay("Right").enabled);
             Assert.Same(TestHost.Player.hands[1].currentCosmetics[0], Assert.Single(third.currentCosmetics));

@@ -23,20 +23,12 @@ namespace PluginTests
             Assert.Equal(expected.a, actual.a, 0.001f);
         }
 
-        private static Item SummonAndPickUp()
-        {
-            CommandConsole.Execute("funsummon item_capsule");
-            Engine.Frame();
-            TestHost.Press(KeyCode.Mouse0);
-            return Inventory.instance.itemHands[0].currentItem;
-        }
-
         [Fact]
         public void EachUseEatsOneCapsuleAndTheFifthUnlocks()
         {
             ThirdHandPillMod mod = TestHost.Start();
 
-            Item item = SummonAndPickUp();
+            Item item = TestHost.PickUp(KeyCode.Mouse0, 0);
             Assert.Equal("Something Capsule", item.itemName);
             Assert.Equal(0, mod.PillsEaten);
             Item_Object world = item.GetDropObject(false);
@@ -73,7 +65,7 @@ namespace PluginTests
 
             Engine.Run(2f);
             Assert.Equal(0, Sounds("PillSwallow"));
-            Item sixth = SummonAndPickUp();
+            Item sixth = TestHost.PickUp(KeyCode.Mouse0, 0);
             Assert.Equal("Something Capsule", sixth.itemName);
             TestHost.Press(KeyCode.Mouse0);
             Assert.Equal(5, mod.PillsEaten);

@@ -17,13 +17,6 @@ namespace PluginTests
             return mod;
         }
 
-        private static void TakeCapsule(KeyCode key)
-        {
-            CommandConsole.Execute("funsummon item_capsule");
-            Engine.Frame();
-            TestHost.Press(key);
-        }
-
         private static Item Held(int hand) => Inventory.instance.itemHands[hand].currentItem;
 
         private static Image[] BlindImages() =>
@@ -86,10 +79,8 @@ namespace PluginTests
         {
             ThirdHandPillMod mod = Unlocked();
             ENT_Player player = TestHost.Player;
-            TakeCapsule(KeyCode.Mouse0);
-            TakeCapsule(KeyCode.Mouse1);
-            Item left = Held(0);
-            Item right = Held(1);
+            Item left = TestHost.PickUp(KeyCode.Mouse0, 0);
+            Item right = TestHost.PickUp(KeyCode.Mouse1, 1);
             Assert.NotNull(left);
             Assert.NotNull(right);
 
@@ -167,7 +158,7 @@ namespace PluginTests
         {
             ThirdHandPillMod mod = Unlocked();
             ENT_Player player = TestHost.Player;
-            TakeCapsule(KeyCode.Mouse0);
+            TestHost.PickUp(KeyCode.Mouse0, 0);
 
             Assert.True(mod.TriggerStealWarning(player));
             Input.SetKey(KeyCode.Mouse2, true);

@@ -46,13 +46,27 @@ namespace PluginTests
         public static Item_Object[] Capsules() =>
             Object.FindObjectsByType<Item_Object>(FindObjectsSortMode.None).Where(o => o.name == "item_capsule").ToArray();
 
+        /// <summary>Summons a capsule in front of the camera; returns its item.</summary>
+        public static Item Summon()
+        {
+            CommandConsole.Execute("funsummon item_capsule");
+            Engine.Frame();
+            return Capsules().Last().itemData;
+        }
+
+        /// <summary>Summons a capsule and presses the key; returns what the given item hand then holds.</summary>
+        public static Item PickUp(KeyCode key, int hand)
+        {
+            Summon();
+            Press(key);
+            return Inventory.instance.itemHands[hand].currentItem;
+        }
+
         /// <summary>Summons a capsule in front of the camera, picks it up with the left hand and eats it.</summary>
         public static void EatCapsule()
         {
             foreach (Item_Object other in Capsules()) Object.DestroyImmediate(other.gameObject);
-            CommandConsole.Execute("funsummon item_capsule");
-            Engine.Frame();
-            Press(KeyCode.Mouse0);
+            PickUp(KeyCode.Mouse0, 0);
             Press(KeyCode.Mouse0);
         }
 

@@ -9,20 +9,6 @@ namespace PluginTests
     {
         private static Inventory.ItemHand[] Hands => Inventory.instance.itemHands;
 
-        private static Item Summon()
-        {
-            CommandConsole.Execute("funsummon item_capsule");
-            Engine.Frame();
-            return TestHost.Capsules().Last().itemData;
-        }
-
-        private static Item PickUp(KeyCode key, int hand)
-        {
-            Summon();
-            TestHost.Press(key);
-            return Hands[hand].currentItem;
-        }
-
         private static void AssertThirdHandButtons(bool expected)
         {
             Engine.Frame();
@@ -45,7 +31,7 @@ namespace PluginTests
             Engine.Frame();
             Assert.False(player.hands[2].IsHolding());
 
-            Item capsule = Summon();
+            Item capsule = TestHost.Summon();
             TestHost.Press(KeyCode.Mouse2);
             Assert.Same(capsule, Hands[2].currentItem);
             Assert.Null(Hands[0].currentItem);
@@ -56,7 +42,7 @@ namespace PluginTests
         public void HandSwapIsBlockedOnlyWhileGrabIsMouse2AndTheThirdHandFollowsTheBoundKey()
         {
             TestHost.Start();
-            Item left = PickUp(KeyCode.Mouse0, 0);
+            Item left = TestHost.PickUp(KeyCode.Mouse0, 0);
             TestHost.Press(KeyCode.Mouse2);
             Assert.Same(left, Hands[0].currentItem);
             Assert.Null(Hands[1].currentItem);
@@ -65,12 +51,12 @@ namespace PluginTests
             File.WriteAllText(Path.Combine(config, "com.daltavan.whiteknuckle.somethingcapsule.cfg"), "[Controls]\nThirdHandGrabKey = G\n");
             TestHost.Start(config);
             TestHost.Unlock();
-            left = PickUp(KeyCode.Mouse0, 0);
+            left = TestHost.PickUp(KeyCode.Mouse0, 0);
             TestHost.Press(KeyCode.Mouse2);
             Assert.Null(Hands[0].currentItem);
             Assert.Same(left, Hands[1].currentItem);
 
-            Item capsule = Summon();
+            Item capsule = TestHost.Summon();
             TestHost.Press(KeyCode.Mouse2);
             Assert.Null(Hands[2].currentItem);
             TestHost.Press(KeyCode.G);
@@ -109,7 +95,7 @@ namespace PluginTests
         {
             TestHost.Start();
             TestHost.Unlock();
-            Item capsule = PickUp(KeyCode.Mouse2, 2);
+            Item capsule = TestHost.PickUp(KeyCode.Mouse2, 2);
             Assert.NotNull(capsule);
 
             TestHost.Press(KeyCode.Escape);
@@ -130,14 +116,14 @@ namespace PluginTests
         {
             TestHost.Start();
             TestHost.Unlock();
-            Item first = PickUp(KeyCode.Mouse0, 0);
+            Item first = TestHost.PickUp(KeyCode.Mouse0, 0);
             TestHost.Press(KeyCode.Mouse3);
             Assert.Same(first, Hands[2].currentItem);
             Assert.Null(Hands[0].currentItem);
             Assert.Null(Hands[1].currentItem);
 
-            Item left = PickUp(KeyCode.Mouse0, 0);
-            Item right = PickUp(KeyCode.Mouse1, 1);
+            Item left = TestHost.PickUp(KeyCode.Mouse0, 0);
+            Item right = TestHost.PickUp(KeyCode.Mouse1, 1);
             TestHost.Press(KeyCode.Mouse3);
             Assert.Same(left, Hands[2].currentItem);
             Assert.Same(first, Hands[1].currentItem);
