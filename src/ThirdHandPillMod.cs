@@ -73,7 +73,7 @@ namespace WhiteKnuckleThirdHandMod
         private readonly HashSet<int> injectedTabGroups = new HashSet<int>();
         /// <summary>
         /// Keys are instance ids of machines, traders and vendors that already received a capsule.
-        /// The set is cleared on every scene load.
+        /// The set is cleared on a single or menu load; additive loads keep it.
         /// </summary>
         private readonly HashSet<int> spawnedPerkMachines = new HashSet<int>();
 
@@ -185,6 +185,7 @@ namespace WhiteKnuckleThirdHandMod
         // --- Sentient choke visual shivering + pushback ---
         private float chokeVisualAmount = 0f;
         private float chokePushbackImpulse = 0f;
+        private int lastChimeraFrame = -1;
 
         // --- Native Canvas-based green Mutagen Vignette ---
         private Canvas mutagenVignetteCanvas;
@@ -240,8 +241,6 @@ namespace WhiteKnuckleThirdHandMod
         {
             TryRegisterConsoleCommand();
 
-            // Reset spawned machines list on scene change to allow each mutagen machine to get a fresh pill per level
-            spawnedPerkMachines.Clear();
             // The first scan waits one second after any load.
             nextPerkMachineScanTime = Time.time + 1.0f; // cooldown after load
 
@@ -250,6 +249,9 @@ namespace WhiteKnuckleThirdHandMod
             if (mode == LoadSceneMode.Single ||
                 scene.name.IndexOf("Menu", StringComparison.OrdinalIgnoreCase) >= 0)
             {
+                // Reset spawned machines list on a new level to allow each mutagen machine to get a
+                // fresh pill per level. Machines an additive load brings have new ids anyway.
+                spawnedPerkMachines.Clear();
                 PillsEaten = 0;
                 ThirdHandUnlocked = false;
                 IsChoking = false;
@@ -462,22 +464,27 @@ namespace WhiteKnuckleThirdHandMod
                 thirdHandBaseTransformSaved = true;
             }
 
+            // Both LateUpdate postfixes call this each frame, so time advances only on the first
+            // call of a frame.
+            float dt = lastChimeraFrame != Time.frameCount ? Time.deltaTime : 0f;
+            lastChimeraFrame = Time.frameCount;
+
             // --- Pure native sentient struggle and pushback shivering transition ---
             float targetShiver = IsChoking ? Mathf.Clamp01(1f - (chokeStruggleProgress / ChokeEscapeThreshold) * 0.45f) : 0f;
             // The shiver target is 1 when a choke starts and falls as the struggle grows. At the
             // threshold of 8 it reaches 1 − 0.45 = 0.55, and outside a choke it is 0. The lerp
             // rates are per second, so at 60 fps about a sixth of the gap closes each frame during
             // a choke.
-            chokeVisualAmount = Mathf.Lerp(chokeVisualAmount, targetShiver, Time.deltaTime * (IsChoking ? 10f : 8f));
+            chokeVisualAmount = Mathf.Lerp(chokeVisualAmount, targetShiver, dt * (IsChoking ? 10f : 8f));
             // A struggle press sets the impulse to 1. That pulls the hand down by 0.14, and the
             // impulse then decays at a rate of 14 per second.
-            chokePushbackImpulse = Mathf.Lerp(chokePushbackImpulse, 0f, Time.deltaTime * 14f);
+            chokePushbackImpulse = Mathf.Lerp(chokePushbackImpulse, 0f, dt * 14f);
 
             // Advance native hand lunge and slap animation timers
-            if (handSlapLungeTimer > 0f) handSlapLungeTimer = Mathf.Max(0f, handSlapLungeTimer - Time.deltaTime);
+            if (handSlapLungeTimer > 0f) handSlapLungeTimer = Mathf.Max(0f, handSlapLungeTimer - dt);
             // Both lunge timers only count down here, so the lunge poses advance only while this
             // method is being called.
-            if (eyePokeLungeTimer > 0f) eyePokeLungeTimer = Mathf.Max(0f, eyePokeLungeTimer - Time.deltaTime);
+            if (eyePokeLungeTimer > 0f) eyePokeLungeTimer = Mathf.Max(0f, eyePokeLungeTimer - dt);
 
             // The 0.005 cutoff lets the shiver fade out fully before a lunge or the rest pose
             // takes over. A held item skips every offset, so the item pose stays put.
@@ -804,9 +811,9 @@ namespace WhiteKnuckleThirdHandMod
             // ==========================================
             if (ListeningTarget != null)
             {
-                // Escape cancels. Any other detected key is applied, and listening ends either
-                // way.
-                if (Time.unscaledTime >= rebindIgnoreUntil)
+                // Escape cancels, even inside the ignore window, since the game closes its menu on
+                // it too. Any other detected key is applied, and listening ends either way.
+                if (Time.unscaledTime >= rebindIgnoreUntil || Input.GetKeyDown(KeyCode.Escape))
                 {
                     if (Input.GetKeyDown(KeyCode.Escape))
                     {
@@ -1259,15 +1266,16 @@ namespace WhiteKnuckleThirdHandMod
 
             // Here freeToMove means the third hand grips or hangs with no item in it. Climb slip
             // needs that state, while slap, steal, bag grab and eye poke all need the hand out of
-            // a grip.
-            bool freeToMove = rogueHand != null && (rogueHand.IsHolding() || rogueHand.IsHanging()) && (rogueHand.GetHandItem() == null);
+            // a grip, item or not.
+            bool gripping = rogueHand != null && (rogueHand.IsHolding() || rogueHand.IsHanging());
+            bool freeToMove = gripping && (rogueHand.GetHandItem() == null);
 
             // 1. Choke
             choices.Add("choke");
 
             // 2. Hand Slap (requires main hands to have grip strength and not forced by BetrayalLock)
             bool mainHandsActive = (hand0 != null && hand0.GetGripStrengthPercent() > 0.05f) || (hand1 != null && hand1.GetGripStrengthPercent() > 0.05f);
-            if (!freeToMove && !IsBetrayalLocked && mainHandsActive) choices.Add("hand_slap");
+            if (!gripping && !IsBetrayalLocked && mainHandsActive) choices.Add("hand_slap");
 
             // 3. Rogue Drop
             if (rogueItemHeld) choices.Add("rogue_drop");
@@ -1285,7 +1293,7 @@ namespace WhiteKnuckleThirdHandMod
             if (freeToMove && currentHangDuration >= 1f && slipCooldownCountdown <= 0f) choices.Add("climb_slip");
 
             // 8. Eye Poke
-            if (!freeToMove && !IsBetrayalLocked)
+            if (!gripping && !IsBetrayalLocked)
             {
                 // Eye poke is offered while either eye has at most 0.5 s of blindness left.
                 // TriggerEyePokeWarning then aims at an eye that isn't already blinded.

@@ -9,7 +9,7 @@ namespace PluginTests
 {
     public class CapsuleTests
     {
-        private static string Capture(Action action)
+        internal static string Capture(Action action)
         {
             TextWriter old = Console.Out;
             StringWriter output = new StringWriter();

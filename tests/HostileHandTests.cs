@@ -56,11 +56,16 @@ namespace PluginTests
             ThirdHandPillMod mod = Unlocked();
             ENT_Player player = TestHost.Player;
 
+            Transform thirdSprite = player.hands[2].handSprite.transform;
+            Vector3 rest = thirdSprite.localPosition;
             Assert.True(mod.TriggerHandSlapWarning(player));
             Engine.Run(0.3f);
             Assert.Equal(1f, Math.Min(player.hands[0].GetGripStrengthPercent(), player.hands[1].GetGripStrengthPercent()), 3);
             Engine.Run(0.2f);
             Assert.InRange(Math.Min(player.hands[0].GetGripStrengthPercent(), player.hands[1].GetGripStrengthPercent()), 0.6f, 0.8f);
+            // The slap landed about 0.1 s ago; its 0.22 s lunge is still under way 0.08 s later.
+            Engine.Run(0.08f);
+            Assert.InRange(Math.Abs(thirdSprite.localPosition.x - rest.x), 0.1f, 0.42f);
 
             Assert.True(mod.TriggerEyePokeWarning(player));
             Assert.Empty(BlindImages());
@@ -174,6 +179,23 @@ namespace PluginTests
             TestHost.Press(KeyCode.Tab);
             Engine.Run(1f);
             Assert.Empty(BlindImages());
+        }
+
+        [Fact]
+        public void DirectorPicksNoSlapOrPokeWhileTheThirdHandGripsWithAnItem()
+        {
+            ThirdHandPillMod mod = Unlocked();
+            ENT_Player player = TestHost.Player;
+            TestHost.PickUp(KeyCode.Mouse0, 0);
+            Input.SetKey(KeyCode.Mouse2, true);
+            Engine.Frame();
+            TestHost.Press(KeyCode.Mouse3);
+            Assert.True(player.hands[2].IsHolding() && Held(2) != null);
+            player.health = 0.1f;
+            UnityEngine.Random.InitState(1);
+            string log = CapsuleTests.Capture(() => Engine.Run(5f));
+            Assert.Contains("3-я рука", log);
+            Assert.DoesNotContain("замахнулась", log);
         }
 
         [Fact]

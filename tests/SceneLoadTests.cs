@@ -46,13 +46,14 @@ namespace PluginTests
         public void AdditiveLoadKeepsProgressAndAMenuLoadResetsIt()
         {
             ThirdHandPillMod mod = TestHost.Start();
+            Engine.Run(1f);
             TestHost.EatCapsule();
             TestHost.EatCapsule();
             Assert.Empty(TestHost.Capsules());
             SceneManager.LoadScene("Level", LoadSceneMode.Additive);
             Engine.Run(1.5f);
             Assert.Equal(2, mod.PillsEaten);
-            Assert.Equal(4, TestHost.Capsules().Length);
+            Assert.Empty(TestHost.Capsules());
             for (int i = 0; i < 3; i++) TestHost.EatCapsule();
             Engine.Frame();
             Assert.True(mod.ThirdHandUnlocked);

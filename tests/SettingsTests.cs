@@ -102,6 +102,14 @@ namespace PluginTests
             OpenTab();
             Assert.Equal("MOUSE 5", Label("Row_ThirdHandDrop"));
             Assert.Contains("ThirdHandDropKey = Mouse4", File.ReadAllText(TestHost.ConfigFile));
+
+            // Escape at once still closes the menu, and the listening ends with it.
+            Click("Row_ThirdHandGrab");
+            TestHost.Press(KeyCode.Escape);
+            Engine.Run(0.3f);
+            TestHost.Press(KeyCode.W);
+            Assert.Equal(KeyCode.Mouse2, TestHost.Mod.GrabKey);
+            Assert.False(TestHost.Mod.IsRebinding);
         }
 
         private static void OpenTab()
