@@ -184,7 +184,7 @@ namespace PluginTests
         [Fact]
         public void DirectorPicksNoSlapOrPokeWhileTheThirdHandGripsWithAnItem()
         {
-            ThirdHandPillMod mod = Unlocked();
+            Unlocked();
             ENT_Player player = TestHost.Player;
             TestHost.PickUp(KeyCode.Mouse0, 0);
             Input.SetKey(KeyCode.Mouse2, true);
