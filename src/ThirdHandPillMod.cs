@@ -453,7 +453,7 @@ namespace WhiteKnuckleThirdHandMod
 
             if (hand0 == null || hand1 == null || hand2 == null || hand2.handSprite == null) return;
 
-            bool isHoldingCosmeticItem = (hand2.GetHandItem() != null);
+            bool isHoldingItem = (hand2.GetHandItem() != null);
 
             // The untouched sprite transform is captured once per scene, and every pose below is
             // built as an offset from it. Offsets therefore never pile up from frame to frame.
@@ -488,7 +488,7 @@ namespace WhiteKnuckleThirdHandMod
 
             // The 0.005 cutoff lets the shiver fade out fully before a lunge or the rest pose
             // takes over. A held item skips every offset, so the item pose stays put.
-            if (chokeVisualAmount > 0.005f && !isHoldingCosmeticItem)
+            if (chokeVisualAmount > 0.005f && !isHoldingItem)
             {
                 float shakeAmp = IsChoking ? 0.022f : 0.005f;
                 Vector3 randomOffset = new Vector3(Random.Range(-shakeAmp, shakeAmp), Random.Range(-shakeAmp, shakeAmp), 0f);
@@ -502,7 +502,7 @@ namespace WhiteKnuckleThirdHandMod
                 hand2.handSprite.transform.localScale = thirdHandBaseSpriteLocalScale * pushbackScale;
                 hand2.handSprite.transform.localRotation = Quaternion.Euler(0f, 0f, Random.Range(-4f, 4f) * chokeVisualAmount);
             }
-            else if (eyePokeLungeTimer > 0f && !isHoldingCosmeticItem)
+            else if (eyePokeLungeTimer > 0f && !isHoldingItem)
             {
                 // The lunge timer counts down from 0.24, so sin(timer / 0.24 · π) traces one arc:
                 // 0 at the start, 1 at the midpoint and 0 at the end.
@@ -511,7 +511,7 @@ namespace WhiteKnuckleThirdHandMod
                 hand2.handSprite.transform.localScale = thirdHandBaseSpriteLocalScale * (1f + t * 0.38f);
                 hand2.handSprite.transform.localRotation = Quaternion.Euler(0f, 0f, -eyePokeLungeDir * t * 16f);
             }
-            else if (handSlapLungeTimer > 0f && !isHoldingCosmeticItem)
+            else if (handSlapLungeTimer > 0f && !isHoldingItem)
             {
                 // This is the same arc over the 0.22 s slap. The direction is −1 toward the left
                 // hand and +1 toward the right hand.
@@ -538,7 +538,7 @@ namespace WhiteKnuckleThirdHandMod
 
             // When the base sprite is hidden or an item is held, the overlays are switched off and
             // the native sprites are left as they are.
-            if (isHoldingCosmeticItem || !hand2.handSprite.enabled || !hand2.handSprite.gameObject.activeInHierarchy)
+            if (isHoldingItem || !hand2.handSprite.enabled || !hand2.handSprite.gameObject.activeInHierarchy)
             {
                 chimeraLeftSr.enabled = false;
                 chimeraRightSr.enabled = false;
@@ -1264,11 +1264,11 @@ namespace WhiteKnuckleThirdHandMod
                 (Inventory.instance.itemHands[1] != null && Inventory.instance.itemHands[1].currentItem != null)
             );
 
-            // Here freeToMove means the third hand grips or hangs with no item in it. Climb slip
+            // emptyHanded means the third hand grips or hangs with no item in it. Climb slip
             // needs that state, while slap, steal, bag grab and eye poke all need the hand out of
             // a grip, item or not.
             bool gripping = rogueHand != null && (rogueHand.IsHolding() || rogueHand.IsHanging());
-            bool freeToMove = gripping && (rogueHand.GetHandItem() == null);
+            bool emptyHanded = gripping && (rogueHand.GetHandItem() == null);
 
             // 1. Choke
             choices.Add("choke");
@@ -1284,13 +1284,13 @@ namespace WhiteKnuckleThirdHandMod
             if (CanRogueUseThirdHandItem(player, out _)) choices.Add("rogue_use");
 
             // 5. Steal
-            if (!rogueItemHeld && !freeToMove && !IsBetrayalLocked && anyMainHandItemHeld) choices.Add("steal");
+            if (!rogueItemHeld && !emptyHanded && !IsBetrayalLocked && anyMainHandItemHeld) choices.Add("steal");
 
             // 6. Bag Grab
-            if (!rogueItemHeld && !freeToMove && !IsBetrayalLocked && GetBackpackItemsForGrab().Count > 0) choices.Add("bag_grab");
+            if (!rogueItemHeld && !emptyHanded && !IsBetrayalLocked && GetBackpackItemsForGrab().Count > 0) choices.Add("bag_grab");
 
             // 7. Climb Slip
-            if (freeToMove && currentHangDuration >= 1f && slipCooldownCountdown <= 0f) choices.Add("climb_slip");
+            if (emptyHanded && currentHangDuration >= 1f && slipCooldownCountdown <= 0f) choices.Add("climb_slip");
 
             // 8. Eye Poke
             if (!gripping && !IsBetrayalLocked)
@@ -1372,8 +1372,8 @@ namespace WhiteKnuckleThirdHandMod
             ENT_Player.Hand rogueHand = player.hands[2];
             if (rogueHand == null) return;
 
-            bool freeToMove = rogueHand.IsHolding() || rogueHand.IsHanging();
-            bool emptyHanded = freeToMove && (rogueHand.GetHandItem() == null);
+            bool gripping = rogueHand.IsHolding() || rogueHand.IsHanging();
+            bool emptyHanded = gripping && (rogueHand.GetHandItem() == null);
 
             if (!emptyHanded)
             {
@@ -1444,7 +1444,7 @@ namespace WhiteKnuckleThirdHandMod
             Inventory.ItemHand item2 = Inventory.instance.itemHands[2];
 
             bool rogueItemHeld = (item2 != null && item2.currentItem != null);
-            bool freeToMove = (rogueHand.IsHolding() || rogueHand.IsHanging());
+            bool gripping = (rogueHand.IsHolding() || rogueHand.IsHanging());
 
             bool anyMainHandItemHeld = (item0 != null && item0.currentItem != null) || (item1 != null && item1.currentItem != null);
 
@@ -1459,7 +1459,7 @@ namespace WhiteKnuckleThirdHandMod
 
             // The warning is cancelled while the third hand grips, a slip is pending, the manual
             // lock is on, or a bag grab is winding up.
-            if (freeToMove || slipWarningActive || IsBetrayalLocked || bagGrabWarningActive)
+            if (gripping || slipWarningActive || IsBetrayalLocked || bagGrabWarningActive)
             {
                 if (stealWarningActive)
                 {
@@ -1620,7 +1620,7 @@ namespace WhiteKnuckleThirdHandMod
 
             Inventory.ItemHand rogueItem = Inventory.instance.itemHands[2];
             bool rogueItemHeld = (rogueItem != null && rogueItem.currentItem != null);
-            bool freeToMove = (rogueHand.IsHolding() || rogueHand.IsHanging());
+            bool gripping = (rogueHand.IsHolding() || rogueHand.IsHanging());
 
             List<Item> backpackItems = GetBackpackItemsForGrab();
 
@@ -1632,7 +1632,7 @@ namespace WhiteKnuckleThirdHandMod
                 return;
             }
 
-            if (freeToMove || slipWarningActive || IsBetrayalLocked || stealWarningActive || Inventory.IsShowingInventory())
+            if (gripping || slipWarningActive || IsBetrayalLocked || stealWarningActive || Inventory.IsShowingInventory())
             {
                 if (bagGrabWarningActive)
                 {
@@ -1795,8 +1795,8 @@ namespace WhiteKnuckleThirdHandMod
                         // The throw mixes forward, a random sideways part up to ±0.5 and a 0.35
                         // upward part. It is normalised, so the impulse is always 4.5 whatever the
                         // mix.
-                        Vector3 forwardCast = camT.forward * 0.8f + camT.right * UnityEngine.Random.Range(-0.5f, 0.5f) + Vector3.up * 0.35f;
-                        rb.AddForce(forwardCast.normalized * 4.5f, ForceMode.Impulse);
+                        Vector3 tossDir = camT.forward * 0.8f + camT.right * UnityEngine.Random.Range(-0.5f, 0.5f) + Vector3.up * 0.35f;
+                        rb.AddForce(tossDir.normalized * 4.5f, ForceMode.Impulse);
                     }
                 }
             }
@@ -1815,9 +1815,9 @@ namespace WhiteKnuckleThirdHandMod
             ENT_Player.Hand rogueHand = player.hands[2];
             if (rogueHand == null) return;
 
-            bool freeToMove = rogueHand.IsHolding() || rogueHand.IsHanging();
+            bool gripping = rogueHand.IsHolding() || rogueHand.IsHanging();
             // A grip, another pending warning or an open inventory cancels the poke warning.
-            if (freeToMove || slipWarningActive || IsBetrayalLocked || stealWarningActive || bagGrabWarningActive || rogueDropWarningActive || rogueUseWarningActive || handSlapWarningActive || Inventory.IsShowingInventory())
+            if (gripping || slipWarningActive || IsBetrayalLocked || stealWarningActive || bagGrabWarningActive || rogueDropWarningActive || rogueUseWarningActive || handSlapWarningActive || Inventory.IsShowingInventory())
             {
                 if (eyePokeWarningActive)
                 {
@@ -2080,8 +2080,8 @@ namespace WhiteKnuckleThirdHandMod
             ENT_Player.Hand rogueHand = player.hands[2];
             if (rogueHand == null) return;
 
-            bool freeToMove = rogueHand.IsHolding() || rogueHand.IsHanging();
-            if (freeToMove || slipWarningActive || IsBetrayalLocked || stealWarningActive || bagGrabWarningActive || rogueDropWarningActive || rogueUseWarningActive || Inventory.IsShowingInventory())
+            bool gripping = rogueHand.IsHolding() || rogueHand.IsHanging();
+            if (gripping || slipWarningActive || IsBetrayalLocked || stealWarningActive || bagGrabWarningActive || rogueDropWarningActive || rogueUseWarningActive || Inventory.IsShowingInventory())
             {
                 if (handSlapWarningActive)
                 {
@@ -2154,10 +2154,10 @@ namespace WhiteKnuckleThirdHandMod
             float t = Mathf.Clamp01((chaosMult - 1f) / 9f);
             // Grip damage scales from 30% of the maximum at chaos 1 to 85% at chaos 10. At chaos
             // 5.5 it is 57.5%, so 5.75 off a maximum of 10.
-            float damagePercent50 = Mathf.Lerp(0.30f, 0.85f, t);
+            float damageFraction = Mathf.Lerp(0.30f, 0.85f, t);
 
             float maxStam = targetHand.GetGripStrengthMax();
-            float damageAmount = maxStam * damagePercent50;
+            float damageAmount = maxStam * damageFraction;
 
             targetHand.DamageGripStrength(damageAmount);
 
@@ -2171,7 +2171,7 @@ namespace WhiteKnuckleThirdHandMod
             PlayAudioClip2D(struggleHitSound, 0.9f);
 
             handSlapCountdown = Random.Range(26f, 36f);
-            Logger.LogInfo($"[PillMod] 3-я рука ударила по {(targetIdx == 0 ? "левой" : "правой")} руке! Потрачено {Mathf.RoundToInt(damagePercent50 * 100)}% стамины (множитель {chaosMult:F1}x).");
+            Logger.LogInfo($"[PillMod] 3-я рука ударила по {(targetIdx == 0 ? "левой" : "правой")} руке! Потрачено {Mathf.RoundToInt(damageFraction * 100)}% стамины (множитель {chaosMult:F1}x).");
         }
 
         private bool CanRogueUseThirdHandItem(ENT_Player player, out HandItem handItem)
@@ -2372,14 +2372,14 @@ namespace WhiteKnuckleThirdHandMod
                 // If both mouse buttons go down on the same frame, only the left one counts.
                 int currentButton = leftClick ? 0 : 1;
                 // Rewards alternating quick clicks: perfect alternation gives 1.25, same button spam gives 0.85
-                float pValue = (lastStruggleButton != -1 && lastStruggleButton != currentButton) ? 1.25f : 0.85f;
+                float pressValue = (lastStruggleButton != -1 && lastStruggleButton != currentButton) ? 1.25f : 0.85f;
                 lastStruggleButton = currentButton;
 
                 // The first press of a choke is worth 0.85 because there is no previous button to
                 // alternate from. Alternating, 0.85 + 6 × 1.25 = 8.35 passes the threshold of 8 on
                 // the seventh press, while one button alone needs ten presses. Progress then leaks
                 // 0.55 per second, so slow pressing can stall below the threshold.
-                chokeStruggleProgress += pValue;
+                chokeStruggleProgress += pressValue;
                 chokePushbackImpulse = 1.00f; // Dynamic pushback recoil
 
                 PlayAudioClip2D(struggleHitSound, 0.75f);
@@ -2650,12 +2650,12 @@ namespace WhiteKnuckleThirdHandMod
         private GameObject FindBindRowTemplate(GameObject panelRoot, out Transform contentParent)
         {
             contentParent = null;
-            var bindingUiType = panelRoot.GetComponentsInChildren<MonoBehaviour>(true)
+            var bindingUi = panelRoot.GetComponentsInChildren<MonoBehaviour>(true)
                 .FirstOrDefault(m => m != null && m.GetType().Name == "RebindActionUI");
 
-            if (bindingUiType != null)
+            if (bindingUi != null)
             {
-                Transform row = bindingUiType.transform;
+                Transform row = bindingUi.transform;
                 // This walks up from the rebinding component until the parent is a layout group or
                 // is named Content. The node just below that parent is one row.
                 while (row.parent != null && row.parent != panelRoot.transform)
@@ -4017,8 +4017,8 @@ namespace WhiteKnuckleThirdHandMod
                 System.Globalization.CultureInfo inv = System.Globalization.CultureInfo.InvariantCulture;
 
                 List<string> lines = new List<string>();
-                using (MemoryStream sr = new MemoryStream(objBytes))
-                using (StreamReader rdr = new StreamReader(sr))
+                using (MemoryStream stream = new MemoryStream(objBytes))
+                using (StreamReader rdr = new StreamReader(stream))
                 {
                     string ln;
                     while ((ln = rdr.ReadLine()) != null) lines.Add(ln);
