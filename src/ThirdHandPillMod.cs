@@ -4,8 +4,6 @@ using System.IO;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
-using System.Reflection.Emit;
-using System.Threading;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -1795,7 +1793,7 @@ namespace WhiteKnuckleThirdHandMod
                         // The throw mixes forward, a random sideways part up to ±0.5 and a 0.35
                         // upward part. It is normalised, so the impulse is always 4.5 whatever the
                         // mix.
-                        Vector3 tossDir = camT.forward * 0.8f + camT.right * UnityEngine.Random.Range(-0.5f, 0.5f) + Vector3.up * 0.35f;
+                        Vector3 tossDir = camT.forward * 0.8f + camT.right * Random.Range(-0.5f, 0.5f) + Vector3.up * 0.35f;
                         rb.AddForce(tossDir.normalized * 4.5f, ForceMode.Impulse);
                     }
                 }
@@ -2220,7 +2218,7 @@ namespace WhiteKnuckleThirdHandMod
 
             if (player.dead || player.hands == null || player.hands.Length <= 2) return;
 
-            bool canUse = CanRogueUseThirdHandItem(player, out HandItem activeItem);
+            bool canUse = CanRogueUseThirdHandItem(player, out _);
 
             if (!canUse || rogueDropWarningActive || slipWarningActive || stealWarningActive || bagGrabWarningActive)
             {
@@ -2595,11 +2593,11 @@ namespace WhiteKnuckleThirdHandMod
 
                     // 2. Drop Row
                     tabCtrl.dropValueText = CreateNativeBindRow(rowsSourceTemplate, contentParent, "Row_ThirdHandDrop",
-                        "THIRD HAND DROP / STASH", FormatKeyNameEn(DropKey), () => StartListeningForRebind("drop"), out UnityEngine.UI.Button dropBtn);
+                        "THIRD HAND DROP / STASH", FormatKeyNameEn(DropKey), () => StartListeningForRebind("drop"), out _);
 
                     // 3. Transfer Row
                     tabCtrl.transferValueText = CreateNativeBindRow(rowsSourceTemplate, contentParent, "Row_ThirdHandTransfer",
-                        "THIRD HAND SWAP HAND", FormatKeyNameEn(TransferKey), () => StartListeningForRebind("transfer"), out UnityEngine.UI.Button transferBtn);
+                        "THIRD HAND SWAP HAND", FormatKeyNameEn(TransferKey), () => StartListeningForRebind("transfer"), out _);
 
                     // 4. Reset Row
                     CreateNativeBindRow(rowsSourceTemplate, contentParent, "Row_ThirdHandReset",
@@ -2607,7 +2605,7 @@ namespace WhiteKnuckleThirdHandMod
                         {
                             ResetBindsToDefault();
                             tabCtrl.RefreshLabels();
-                        }, out UnityEngine.UI.Button resetBtn);
+                        }, out _);
 
                     UnityEngine.Object.DestroyImmediate(rowsSourceTemplate);
                 }
@@ -2822,7 +2820,7 @@ namespace WhiteKnuckleThirdHandMod
             // same frame.
             for (int b = 2; b <= 6; b++)
             {
-                KeyCode mouseKey = (KeyCode)(KeyCode.Mouse0 + b);
+                KeyCode mouseKey = KeyCode.Mouse0 + b;
                 if (Input.GetKeyDown(mouseKey)) return mouseKey;
             }
 
@@ -2938,7 +2936,7 @@ namespace WhiteKnuckleThirdHandMod
                 Transform[] grabHits = fiGrabHits?.GetValue(player) as Transform[];
                 if (grabHits != null && grabHits.Length == 2)
                 {
-                    fiGrabHits.SetValue(player, new Transform[] { grabHits[0], grabHits[1], null as Transform });
+                    fiGrabHits.SetValue(player, new Transform[] { grabHits[0], grabHits[1], null });
                 }
 
                 // Center pivot between native left and right hands
@@ -3679,7 +3677,7 @@ namespace WhiteKnuckleThirdHandMod
                     float targetPillWorldHeight = 0.38f;
                     // The pixels-per-unit value is chosen so the sprite is 0.38 units tall at any
                     // resolution. A 512-pixel-high image gives about 1347 pixels per unit.
-                    float dynamicPPU = (float)pillHandTexture.height / targetPillWorldHeight;
+                    float dynamicPPU = pillHandTexture.height / targetPillWorldHeight;
 
                     Sprite dynamicPillSprite = Sprite.Create(
                         pillHandTexture,
@@ -3815,7 +3813,7 @@ namespace WhiteKnuckleThirdHandMod
 
             ObjectTagger tagger = worldTemplateGo.GetComponent<ObjectTagger>();
             if (tagger == null) tagger = worldTemplateGo.AddComponent<ObjectTagger>();
-            if (tagger.tags == null) tagger.tags = new System.Collections.Generic.List<string>();
+            if (tagger.tags == null) tagger.tags = new List<string>();
             if (!tagger.HasTag("Item")) tagger.AddTag("Item");
             if (!tagger.HasTag("Pickupable")) tagger.AddTag("Pickupable");
 
@@ -3922,7 +3920,7 @@ namespace WhiteKnuckleThirdHandMod
             if (!EnsurePillTemplates()) return false;
 
             // Each capsule gets a random yaw.
-            GameObject instance = UnityEngine.Object.Instantiate(pillItemTemplate.gameObject, spawnPos, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
+            GameObject instance = UnityEngine.Object.Instantiate(pillItemTemplate.gameObject, spawnPos, Quaternion.Euler(0f, Random.Range(0f, 360f), 0f));
             instance.name = PillPrefabName;
             instance.SetActive(true);
 
@@ -4014,7 +4012,7 @@ namespace WhiteKnuckleThirdHandMod
                 List<Vector2> finalUvs = new List<Vector2>();
                 List<int> tris = new List<int>();
                 Dictionary<string, int> cache = new Dictionary<string, int>();
-                System.Globalization.CultureInfo inv = System.Globalization.CultureInfo.InvariantCulture;
+                CultureInfo inv = CultureInfo.InvariantCulture;
 
                 List<string> lines = new List<string>();
                 using (MemoryStream stream = new MemoryStream(objBytes))
@@ -4026,7 +4024,7 @@ namespace WhiteKnuckleThirdHandMod
 
                 // Only v, vt, vn and f lines with enough fields are read. Every other keyword and
                 // every comment line is skipped.
-                foreach (string rawLine in lines.ToArray())
+                foreach (string rawLine in lines)
                 {
                     string trim = rawLine.Trim();
                     if (trim.Length == 0 || trim[0] == '#') continue;
