@@ -41,10 +41,9 @@ namespace WhiteKnuckleThirdHandMod
         public int PillsEaten { get; private set; } = 0;
         public bool ThirdHandUnlocked { get; private set; } = false;
         /// <summary>
-        /// Eating stops once the hand is unlocked or after five pills, the same count as
-        /// PillsRequired.
+        /// Eating stops once the hand is unlocked or after PillsRequired pills.
         /// </summary>
-        public bool CanEatMorePills => !ThirdHandUnlocked && PillsEaten < 5;
+        public bool CanEatMorePills => !ThirdHandUnlocked && PillsEaten < PillsRequired;
 
         private Item_Object pillItemTemplate;
         private PillHandItem pillHandTemplate;
