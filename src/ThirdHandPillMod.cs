@@ -89,7 +89,7 @@ namespace WhiteKnuckleThirdHandMod
             AccessTools.Field(typeof(Cosmetic_HandItem), "spriteNames");
 
         // --- Chimera rendering via second SpriteRenderer overlays ---
-        // We keep the game's native third-hand armature completely untouched (original working layout).
+        // We keep the game's native third-hand armature completely untouched.
         // On top of it we overlay a clean, vertical, STRAIGHT (upright) capsule hand:
         //   - Left half = left hand's current grip sheet
         //   - Right half = right hand's current grip sheet
@@ -116,12 +116,12 @@ namespace WhiteKnuckleThirdHandMod
         // --- Debug chimera ---
         private bool loggedChimeraDebug = false;
 
-        // --- ENHANCED HOSTILE THIRD HAND: ROGUE DROP & CHOKING LOGIC ---
+        // --- HOSTILE THIRD HAND: ROGUE DROP & CHOKING LOGIC ---
         private float rogueDropCountdown = 0f;
         private float rogueDropWarnTimer = 0f;
         private bool rogueDropWarningActive = false;
 
-        // --- ENHANCED HOSTILE THIRD HAND: BETRAYAL SLIP & CLIMB DESYNC TIMERS ---
+        // --- HOSTILE THIRD HAND: BETRAYAL SLIP & CLIMB DESYNC TIMERS ---
         private float betrayalLockTimer = 0f;
         private float currentHangDuration = 0f;
         private float slipCheckCountdown = 0f;
@@ -129,25 +129,25 @@ namespace WhiteKnuckleThirdHandMod
         private bool slipWarningActive = false;
         private float slipWarnTimer = 0f;
 
-        // --- ENHANCED HOSTILE THIRD HAND: BLATANT PERSONAL ITEM STEALING ---
+        // --- HOSTILE THIRD HAND: BLATANT PERSONAL ITEM STEALING ---
         private float stealCountdown = 0f;
         private bool stealWarningActive = false;
         private float stealWarnTimer = 0f;
         private int stealTargetHandIdx = -1;
 
-        // --- ENHANCED HOSTILE THIRD HAND: BACKPACK GRAB FREEZE INTERACTION ---
+        // --- HOSTILE THIRD HAND: BACKPACK GRAB FREEZE INTERACTION ---
         private float bagGrabCountdown = 0f;
         private bool bagGrabWarningActive = false;
         private float bagGrabWarnTimer = 0f;
 
-        // --- ENHANCED HOSTILE THIRD HAND: ROGUE BLATANT ITEM USE (DAMAGE + MUTAGEN) ---
+        // --- HOSTILE THIRD HAND: ROGUE BLATANT ITEM USE (DAMAGE + MUTAGEN) ---
         private float rogueUseCountdown = 0f;
         private bool rogueUseWarningActive = false;
         private float rogueUseWarnTimer = 0f;
         private HandItem rogueUseStopTarget = null;
         private float rogueUseStopTimer = 0f;
 
-        // --- ENHANCED HOSTILE THIRD HAND: VIOLENT HAND SLAP (ARM DAMAGE) ---
+        // --- HOSTILE THIRD HAND: VIOLENT HAND SLAP (ARM DAMAGE) ---
         private float mischiefCountdown = 0f;
         private string lastMischiefType = "";
         private float handSlapCountdown = 0f;
@@ -157,7 +157,7 @@ namespace WhiteKnuckleThirdHandMod
         private float handSlapLungeTimer = 0f;
         private float handSlapLungeDir = 0f;
 
-        // --- ENHANCED HOSTILE THIRD HAND: EYE POKE (TEMPORARY BLINDNESS) ---
+        // --- HOSTILE THIRD HAND: EYE POKE (TEMPORARY BLINDNESS) ---
         private bool eyePokeWarningActive = false;
         private float eyePokeWarnTimer = 0f;
         private int eyePokeTargetEye = -1; // 0=left, 1=right
@@ -177,7 +177,7 @@ namespace WhiteKnuckleThirdHandMod
         public bool IsChoking { get; private set; } = false;
         private float chokeDamageTimer = 0f;
         private float chokeStruggleProgress = 0f;
-        private const float ChokeEscapeThreshold = 8f; // 8 balanced fast presses to break free
+        private const float ChokeEscapeThreshold = 8f;
 
         // --- Sentient choke visual shivering + pushback ---
         private float chokeVisualAmount = 0f;
@@ -761,7 +761,7 @@ namespace WhiteKnuckleThirdHandMod
                 // The left half takes floor(52%) of the width and the right half takes exactly the
                 // rest, so the two cover the source rect with no gap and no shared column. Width
                 // 100 splits as 52 + 48, and width 33 splits as 17 + 16.
-                float halfW = Mathf.Floor((rect.width * 0.52f)); // 52% for a tiny overlap
+                float halfW = Mathf.Floor(rect.width * 0.52f);
                 float otherHalfW = rect.width - halfW;
                 // A sprite narrower than 2 pixels or with no height can't be split. The whole
                 // sprite is then returned for each side and is not cached.
@@ -846,7 +846,7 @@ namespace WhiteKnuckleThirdHandMod
                 ScanAndSpawnPillsNearPerkMachines();
             }
 
-            // Decrement BetrayalLock timer High-Precision
+            // Count down the betrayal lock
             if (betrayalLockTimer > 0f)
             {
                 betrayalLockTimer = Mathf.Max(0f, betrayalLockTimer - Time.deltaTime);
@@ -1747,7 +1747,6 @@ namespace WhiteKnuckleThirdHandMod
             // The hand wait and betrayalLockTimer both last 1.35 s.
             rogueHand.SetHandWait(1.35f); 
 
-            // Lock out manual usage for 1.35s seconds using highly responsive Update-frame timer!
             betrayalLockTimer = 1.35f;
             // The next slip is at least 18–28 s away, shortened by chaos through the cooldown
             // drain.
@@ -1942,7 +1941,7 @@ namespace WhiteKnuckleThirdHandMod
             img.type = UnityEngine.UI.Image.Type.Simple;
             img.preserveAspect = false;
 
-            // Bake a perfectly smooth sprite texture directly into the image!
+            // The sprite is generated with a soft edge.
             img.sprite = CreateHalfEyeBlindSprite(isLeftEye);
             img.color = new Color(0f, 0f, 0f, 0f);
 
@@ -1996,7 +1995,7 @@ namespace WhiteKnuckleThirdHandMod
                     else
                     {
                         float t = (targetNorm - fadeStart) / (fadeEnd - fadeStart);
-                        // Native smooth hermite interpolation
+                        // Hermite smoothstep
                         alpha = 1.0f - (t * t * (3f - 2f * t));
                     }
 
@@ -2034,13 +2033,12 @@ namespace WhiteKnuckleThirdHandMod
                 if (rightEyeBlindTimer > 0f) rightEyeBlindTimer = Mathf.Max(0f, rightEyeBlindTimer - Time.deltaTime);
             }
 
-            // Target alpha is clamped firmly to MAX 0.99f (never fully blocks game HUD or screen!)
+            // Target alpha stops at 0.99, so the screen is never fully blocked.
             float targetLeftAlpha = leftEyeBlindTimer > 1.0f ? 0.99f : Mathf.Clamp01(leftEyeBlindTimer);
             // With more than 1 s left the target is 0.99. In the last second the target equals the
             // remaining time, a linear fade: 0.4 s left targets 0.4.
             float targetRightAlpha = rightEyeBlindTimer > 1.0f ? 0.99f : Mathf.Clamp01(rightEyeBlindTimer);
 
-            // Steps: ultra smooth steady fade in and out (no sharp jittering or movement!)
             float speedLeft = (targetLeftAlpha > leftEyeBlindAlpha) ? 18.0f : 4.5f;
             // Darkening eases in at a rate of 18 per second and clears at 4.5, so blindness
             // arrives fast and lifts slowly.
@@ -2975,7 +2973,6 @@ namespace WhiteKnuckleThirdHandMod
                     UnityEngine.Object.DestroyImmediate(injected.gameObject);
                 }
 
-                // === NATIVE INITIAL POSITION CLAMPING FIX ===
                 ViewSway leftSway = leftHand.handModel.GetComponent<ViewSway>();
                 ViewSway rightSway = rightHand.handModel.GetComponent<ViewSway>();
                 ViewSway altSway = altModelObj.GetComponent<ViewSway>();
@@ -3001,7 +2998,7 @@ namespace WhiteKnuckleThirdHandMod
                 }
 
                 altModelObj.transform.localPosition = restingPos;
-                altModelObj.transform.localRotation = Quaternion.identity; // NO 90 DEGREE OFFSET
+                altModelObj.transform.localRotation = Quaternion.identity;
                 Vector3 altModelScale = rightHand.handModel.localScale * 0.9f;
                 // The scale is 90% of the right hand with x made positive, so the copy isn't
                 // mirrored even if the right hand uses a negative x scale.
@@ -3189,7 +3186,7 @@ namespace WhiteKnuckleThirdHandMod
                 }
             }
 
-            // Recolor to perfect universal mutagen green
+            // Recolour to mutagen green
             Sprite greenSprite = baseSprite != null ? CreateRecoloredGreenSprite(baseSprite) : CreateRecoloredGreenSpriteFromTexture(baseTex);
 
             // With no sprite and no texture, nothing is created and the search runs again on the
@@ -3234,7 +3231,7 @@ namespace WhiteKnuckleThirdHandMod
             }
             else
             {
-                // ultimate fallback to plain base sprite tinted green
+                // Fallback: the base sprite tinted green
                 mutagenVignetteImage.sprite = baseSprite;
                 mutagenVignetteImage.color = new Color(0.16f, 1f, 0.25f, 0f);
             }
@@ -3339,7 +3336,6 @@ namespace WhiteKnuckleThirdHandMod
                 // Near-transparent pixels are left as they are.
                 if (p.a <= 0.002f) continue;
 
-                // Luminance-based perfect universal mutagen green mapping (soothing, high-poison green visible on ANY background)
                 float lum = Mathf.Max(p.r, Mathf.Max(p.g, p.b));
 
                 // The brightest channel drives green. A pure red pixel (1,0,0,1) becomes r 0.12, g
@@ -3375,7 +3371,6 @@ namespace WhiteKnuckleThirdHandMod
                 // the strongest pre-unlock look.
                 int clampedEaten = Mathf.Clamp(PillsEaten, 1, 4);
 
-                // UNIFIED, GRADUAL & SMOOTH TRANSPARENCY LOGIC:
                 // Window ranges from wide, soft corner shadows to extremely tight close-ups as pills increase.
                 // Alpha represents "opacity/darkness". Higher alpha = stronger green darkening borders = lower field of view!
                 float[] targetAlphaValues = new float[] { 0f, 0.32f, 0.55f, 0.78f, 0.96f };
@@ -3394,7 +3389,7 @@ namespace WhiteKnuckleThirdHandMod
                 unlockFlashTimer -= Time.unscaledDeltaTime;
                 // After the fifth pill the vignette targets full opacity for 0.25 s, then fades
                 // out at the slower post-unlock rate of 2.5 per second.
-                targetAlpha = 1.0f; // stark, vibrant burst on the final 5th pill
+                targetAlpha = 1.0f;
                 targetScale = 0.99f;
             }
             else
