@@ -87,18 +87,18 @@ namespace WhiteKnuckleThirdHandMod
                                 || (mod != null && (mod.IsRebinding || mod.IsChoking || mod.IsBetrayalLocked));
 
             // With no mod instance, the defaults are Mouse2 for grab and Mouse4 for throw.
-            KeyCode gKey = mod != null ? mod.GrabKey : KeyCode.Mouse2;
-            KeyCode tKey = mod != null ? mod.DropKey : KeyCode.Mouse4;
+            KeyCode grabKey = mod != null ? mod.GrabKey : KeyCode.Mouse2;
+            KeyCode throwKey = mod != null ? mod.DropKey : KeyCode.Mouse4;
 
             // While input is blocked, Up also reports false. A key released during a pause or
             // rebind never produces an Up edge for the third hand.
-            FiPressed?.SetValue(thirdHandButton,      !inputBlocked && Input.GetKey(gKey));
-            FiDown?.SetValue(thirdHandButton,         !inputBlocked && Input.GetKeyDown(gKey));
-            FiUp?.SetValue(thirdHandButton,           !inputBlocked && Input.GetKeyUp(gKey));
+            FiPressed?.SetValue(thirdHandButton,      !inputBlocked && Input.GetKey(grabKey));
+            FiDown?.SetValue(thirdHandButton,         !inputBlocked && Input.GetKeyDown(grabKey));
+            FiUp?.SetValue(thirdHandButton,           !inputBlocked && Input.GetKeyUp(grabKey));
 
-            FiPressed?.SetValue(thirdHandThrowButton, !inputBlocked && Input.GetKey(tKey));
-            FiDown?.SetValue(thirdHandThrowButton,    !inputBlocked && Input.GetKeyDown(tKey));
-            FiUp?.SetValue(thirdHandThrowButton,      !inputBlocked && Input.GetKeyUp(tKey));
+            FiPressed?.SetValue(thirdHandThrowButton, !inputBlocked && Input.GetKey(throwKey));
+            FiDown?.SetValue(thirdHandThrowButton,    !inputBlocked && Input.GetKeyDown(throwKey));
+            FiUp?.SetValue(thirdHandThrowButton,      !inputBlocked && Input.GetKeyUp(throwKey));
 
             // This button always reads false. It only replaces Hand-Swap when grab is bound to
             // Mouse2.

@@ -1782,10 +1782,10 @@ namespace WhiteKnuckleThirdHandMod
 
             if (tossForward && itemToDrop != null)
             {
-                Item_Object worldObjCheck = itemToDrop.GetDropObject(false);
-                if (worldObjCheck != null)
+                Item_Object worldObj = itemToDrop.GetDropObject(false);
+                if (worldObj != null)
                 {
-                    Rigidbody rb = worldObjCheck.GetComponent<Rigidbody>();
+                    Rigidbody rb = worldObj.GetComponent<Rigidbody>();
                     if (rb != null)
                     {
                         // The throw mixes forward, a random sideways part up to ±0.5 and a 0.35
@@ -2175,10 +2175,10 @@ namespace WhiteKnuckleThirdHandMod
             if (player == null || player.dead || IsChoking) return false;
             if (player.hands == null || player.hands.Length <= 2) return false;
 
-            ENT_Player.Hand rHand = player.hands[2];
-            if (rHand == null) return false;
+            ENT_Player.Hand rogueHand = player.hands[2];
+            if (rogueHand == null) return false;
 
-            HandItem item = rHand.GetHandItem();
+            HandItem item = rogueHand.GetHandItem();
             // The item must be active, unused and idle. Notes never qualify, the capsule only
             // while more can be eaten, and unpurchased items never. Items not usable while hanging
             // are skipped while the player hangs.
@@ -2423,8 +2423,8 @@ namespace WhiteKnuckleThirdHandMod
         {
             if (player == null || player.hands == null || player.hands.Length <= 2 || IsChoking) return;
 
-            ENT_Player.Hand rHand = player.hands[2];
-            if (rHand == null) return;
+            ENT_Player.Hand rogueHand = player.hands[2];
+            if (rogueHand == null) return;
 
             // Every pending warning and lunge is cleared first, so nothing queued before the choke
             // fires after it ends.
@@ -2449,14 +2449,14 @@ namespace WhiteKnuckleThirdHandMod
             eyePokeTargetEye = -1;
             eyePokeLungeTimer = 0f;
 
-            if (rHand.GetHandItem() != null || (Inventory.instance != null && Inventory.instance.itemHands != null && Inventory.instance.itemHands.Length > 2 && Inventory.instance.itemHands[2].currentItem != null))
+            if (rogueHand.GetHandItem() != null || (Inventory.instance != null && Inventory.instance.itemHands != null && Inventory.instance.itemHands.Length > 2 && Inventory.instance.itemHands[2].currentItem != null))
             {
                 // Any held item is dropped where it is, without the forward toss.
                 ForceDropThirdHandItem(player, false);
                 Logger.LogInfo("[PillMod] 3-я рука бросила предмет на пол, чтобы начать душить игрока!");
             }
 
-            if (rHand.IsHolding() || rHand.IsHanging())
+            if (rogueHand.IsHolding() || rogueHand.IsHanging())
             {
                 // A gripping third hand lets go first, so it never holds a wall and chokes at the
                 // same time.
